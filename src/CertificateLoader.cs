@@ -23,8 +23,7 @@ namespace PelsaLio.CryptExtension
 
         public static X509Certificate2 Load(string certificateThumbprint, string storeName, StoreLocation storeLocation)
         {
-            // The store is opened but never closed here.
-            X509Store store = new X509Store(storeName, storeLocation);
+            using X509Store store = new X509Store(storeName, storeLocation);
             store.Open(OpenFlags.ReadOnly);
 
         	X509Certificate2 certFinded = null;
@@ -49,7 +48,7 @@ namespace PelsaLio.CryptExtension
 
         public static X509Certificate2 Load(string serialNumber, string issuer, string storeName, StoreLocation storeLocation)
         {
-            X509Store store = new X509Store(storeName, storeLocation);
+            using X509Store store = new X509Store(storeName, storeLocation);
             store.Open(OpenFlags.ReadOnly);
 
         	X509Certificate2 certFinded = null;
